@@ -53,6 +53,7 @@ public static class Example
 		Application.isPlaying 		= true;
 		Application.absoluteURL 	= _args.Length > 2 ? _args[2] : string.Empty;
 		Transform 	root 			= build().transform;
+		GameObject 	banner 			= find( root, "cpmb_adHolder" );
 		bool 		finished 		= false;
 		bool 		clicked 		= false;
 		Stopwatch 	clock 			= Stopwatch.StartNew();
@@ -67,11 +68,11 @@ public static class Example
 			Engine.RunFrame( (float)clock.Elapsed.TotalSeconds - last );
 			last += Time.deltaTime;
 
-			if( find( root, "cpmb_adHolder" ).activeSelf && !clicked )
+			if( banner.activeSelf && !clicked )
 			{
 				clicked = true;
 				Console.WriteLine( "Clicking the banner, then the JalreVel button twice" );
-				click( find( root, "cpmb_adHolder" ) );
+				click( banner );
 				click( find( root, "cpmb_cpmbButton" ) );
 				click( find( root, "cpmb_cpmbButton" ) );
 			}
