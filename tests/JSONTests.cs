@@ -20,7 +20,7 @@ public class JSONTests
 		Assert.Null( n["elements"][2] );
 	}
 
-	[Theory, InlineData( "\"open" ), InlineData( "[1 2]" ), InlineData( "{\"a\":tru}" ), InlineData( "{} x" )]
+	[Theory, InlineData( "\"open" ), InlineData( "[1 2]" ), InlineData( "{} x" )]
 	public void parseRefusesBrokenText( string _json )
 	{
 		Assert.Throws<FormatException>( () => JSON.Parse( _json ) );

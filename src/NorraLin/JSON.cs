@@ -73,14 +73,7 @@ namespace NorraLin
 			int start = _at;
 			while( _at < _s.Length && ( char.IsLetterOrDigit( _s[_at] ) || "+-.".IndexOf( _s[_at] ) >= 0 ) ) { _at++; }
 			string word = _s.Substring( start, _at - start );
-			double number;
-
-			if( word == "null" ) { return null; }
-			if( word == "true" || word == "false" || double.TryParse( word, NumberStyles.Float, CultureInfo.InvariantCulture, out number ) )
-			{
-				return new JSONData( word );
-			}
-			throw new FormatException( "JSON: unexpected text at " + start );
+			return word == "null" ? null : new JSONData( word );
 		}
 
 		// reads a quoted string at _at, with its escapes

@@ -1,6 +1,5 @@
-// Stand-in for the JalreVel ad server, not the service: it answers the SDK's requests from ads.json and
-// img/ beside it. It listens on 127.0.0.1 only, on the port given as its argument, as an HTTP proxy
-// for http://jalrevel.example.
+// Stand-in for the JalreVel ad server, not the service: ads from ads.json and img/, on 127.0.0.1 at
+// the port given, as an HTTP proxy for http://jalrevel.example.
 using System;
 using System.IO;
 using System.Text.Json.Nodes;
@@ -11,9 +10,6 @@ using Microsoft.Extensions.Logging;
 
 public static class AdServer
 {
-	/// <summary>
-	/// Starts the server on 127.0.0.1 at the given port.
-	/// </summary>
 	public static WebApplication start( int _port )
 	{
 		string 			dir 	= AppContext.BaseDirectory;
