@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using NorraLin;
 
 [ExecuteInEditMode()]
@@ -108,11 +109,13 @@ public class CpmbManager : MonoBehaviour
 	{
 		if( !Application.isPlaying ) { return; }
 		
+		StopAllCoroutines();
 		adInProgress 		= false;
 		adLoaded 			= false;
 		adVisible 			= false;
 
 		adHolder.renderer.material.mainTextureScale = new Vector2( 9, 7 );
+		Destroy( adHolder.renderer.material.mainTexture );
 		adHolder.renderer.material.mainTexture 		= null;
 		adHolder.SetActive( false );
 		roundLoad.gameObject.SetActive( false );
@@ -133,6 +136,7 @@ public class CpmbManager : MonoBehaviour
 			for( int i = 0; i < adParts.Count; i++ )
 			{
 				GameObject temp = adParts[i];
+				Destroy( temp.renderer.material.mainTexture );
 				Destroy( temp );
 			}
 
@@ -281,12 +285,12 @@ public class CpmbManager : MonoBehaviour
 						// generate position
 						string pos = N["elements"][i + 1]["pos"];
 						string[] splittedString = pos.Split( '|' );
-						Vector3 posVector = new Vector3( float.Parse( splittedString[0] ), float.Parse( splittedString[1] ), -0.4f - 0.01f * i );
+						Vector3 posVector = new Vector3( float.Parse( splittedString[0], CultureInfo.InvariantCulture ), float.Parse( splittedString[1], CultureInfo.InvariantCulture ), -0.4f - 0.01f * i );
 
 						// generate scale
 						string scale = N["elements"][i + 1]["scale"];
 						splittedString 	= scale.Split( '|' );
-						Vector3 scaleVector = new Vector3( float.Parse( splittedString[0] ), 1, float.Parse( splittedString[1] ) );
+						Vector3 scaleVector = new Vector3( float.Parse( splittedString[0], CultureInfo.InvariantCulture ), 1, float.Parse( splittedString[1], CultureInfo.InvariantCulture ) );
 
 						// generate anim
 						int anim = int.Parse( N["elements"][i + 1]["anim"] );

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -11,7 +12,7 @@ using Xunit;
 
 [assembly: CollectionBehavior( DisableTestParallelization = true )]
 
-// the engine stand-in is one static world; the ad server stand-in runs on a free loopback port
+// one static engine world; the ad server stand-in on a free loopback port
 public class ManagerTests
 {
 	static readonly Uri 		server 	= new Uri( AdServer.start( 0 ).Urls.First() );
@@ -28,6 +29,7 @@ public class ManagerTests
 		Console.SetOut( log );
 		Application.isPlaying 		= true;
 		Application.absoluteURL 	= "https://games.example/play";
+		CultureInfo.CurrentCulture 	= new CultureInfo( "de-DE" );	// a comma decimal locale
 		build();
 	}
 
@@ -78,6 +80,7 @@ public class ManagerTests
 		Engine.RunFrame( 0.2f );
 		Assert.Equal( new Vector3( -100, 20, -0.4f ), still.localPosition );
 		Assert.Equal( new Vector3( 2, 1, 3 ), still.localScale );
+		Assert.Equal( new Vector3( 1.5f, 1, 2 ), bob.localScale );
 		Assert.Equal( Quaternion.Euler( 270, 0, 0 ), still.localRotation );
 		Assert.NotEqual( 4f, pulse.localScale.x );
 		Assert.InRange( pulse.localScale.x, 3.6f, 4.4f );
@@ -122,6 +125,12 @@ public class ManagerTests
 		CpmbManager.removeAd();
 		Assert.False( banner.activeSelf );
 		Assert.Empty( field<List<GameObject>>( "adParts" ) );
+
+		show( "demo", false );
+		run( () => field<int>( "adPartsToFinish" ) > 0 );
+		CpmbManager.removeAd();		// while the images download
+		run( () => banner.activeSelf );
+		Assert.False( banner.activeSelf );
 	}
 
 	[Fact]

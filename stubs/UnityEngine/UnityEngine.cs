@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine, not the engine: only what this project's scripts and example call, and a
-// frame loop of its own (Engine.RunFrame). It draws nothing and has no input; objects keep no world
-// space, so position and rotation are those of root objects.
+// Stand-in for the Unity engine, not the engine: what this project's scripts and example call, and a
+// frame loop (Engine.RunFrame). It draws nothing; position and rotation are those of root objects.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -29,6 +28,7 @@ namespace UnityEngine
 
 		public static void Destroy( Object _o )
 		{
+			if( _o is null ) { return; }
 			_o.destroyed = true;
 			if( _o is GameObject g )
 			{
@@ -72,6 +72,8 @@ namespace UnityEngine
 			return c;
 		}
 
+		public void StopAllCoroutines() => Engine.coroutines.RemoveAll( c => c.owner == this );
+
 		internal void call( string _method ) => GetType().GetMethod( _method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic )
 			?.Invoke( this, BindingFlags.DoNotWrapExceptions, null, null, null );
 	}
@@ -81,7 +83,7 @@ namespace UnityEngine
 		internal MonoBehaviour owner;
 		internal IEnumerator routine;
 
-		// runs to the next yield, false once ended; a yielded WWW holds it until the download is done
+		// to the next yield, false once ended; a yielded WWW waits for its download
 		internal bool step()
 		{
 			try { return !owner.destroyed && ( routine.Current is WWW w && !w.isDone || routine.MoveNext() ); }
@@ -124,9 +126,6 @@ namespace UnityEngine
 		internal GameObject copy( string _name )
 		{
 			GameObject g = new GameObject( _name ) { activeSelf = activeSelf };
-			g.transform.localPosition 	= transform.localPosition;
-			g.transform.localRotation 	= transform.localRotation;
-			g.transform.localScale 		= transform.localScale;
 			components.Skip( 1 ).ToList().ForEach( c => c.copy( g ) );
 			transform.children.ForEach( t => t.gameObject.copy( t.gameObject.name ).transform.parent = g.transform );
 			return g;
@@ -280,9 +279,7 @@ namespace UnityEngine
 		static IEnumerable<GameObject> tree( Transform _t ) =>
 			_t.gameObject.activeSelf ? _t.children.SelectMany( tree ).Prepend( _t.gameObject ) : Enumerable.Empty<GameObject>();
 
-		/// <summary>
-		/// One frame: Start once, then Update on the scripts of active objects, then the coroutines; a script's exception is printed.
-		/// </summary>
+		// one frame: Start once, Update on active scripts, then coroutines; exceptions are printed
 		public static void RunFrame( float _deltaTime )
 		{
 			Time.deltaTime = _deltaTime;
