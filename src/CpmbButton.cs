@@ -3,7 +3,7 @@ using UnityEngine;
 public class CpmbButton : MonoBehaviour
 {
 	private CpmbManager cpmbMgr;
-	private bool		startTouhHere;
+	private bool		startTouchHere;
 
 	void Start()
 	{
@@ -22,30 +22,30 @@ public class CpmbButton : MonoBehaviour
 
 	void OnMouseExit()
 	{
-		cencelHit();
+		cancelHit();
 	}
 	
 	void OnMouseDownHit()
 	{
-		startTouhHere = true;
+		startTouchHere = true;
 	}
 	
 	void OnMouseUpHit()
 	{
-		if( startTouhHere)
+		if( startTouchHere)
 		{
 			performAction();
 		}
 	}
 	
-	void cencelHit()
+	void cancelHit()
 	{
-		startTouhHere = false;
+		startTouchHere = false;
 	}
 	
 	public void performAction()
 	{
-		startTouhHere = false;
+		startTouchHere = false;
 
 		if( gameObject.name == "cpmb_adHolder" )
 		{
