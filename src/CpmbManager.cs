@@ -154,22 +154,22 @@ public class CpmbManager : MonoBehaviour
 	public void getDomain()
 	{
 		bool 		fail 				= false;
-		string 		clickableURLs 		= Application.absoluteURL;
+		string 		pageURL 			= Application.absoluteURL;
 
-		if ( clickableURLs == string.Empty )
+		if ( pageURL == string.Empty )
 		{
-			clickableURLs = "http://sub.test.com/mail/u/0/#inbox";	
+			pageURL = "http://sub.test.com/mail/u/0/#inbox";	
 		}
 
 		string[] 	splittedDomain 		= null;
 
-		if( clickableURLs.Contains("https://") )
+		if( pageURL.Contains("https://") )
 		{
-			splittedDomain = clickableURLs.Split( new string[] { "https://" }, System.StringSplitOptions.None );
+			splittedDomain = pageURL.Split( new string[] { "https://" }, System.StringSplitOptions.None );
 		}
-		else if( clickableURLs.Contains("http://") )
+		else if( pageURL.Contains("http://") )
 		{
-			splittedDomain = clickableURLs.Split( new string[] { "http://" }, System.StringSplitOptions.None );
+			splittedDomain = pageURL.Split( new string[] { "http://" }, System.StringSplitOptions.None );
 		}
 		else
 		{
