@@ -37,8 +37,8 @@ public class CpmbManager : MonoBehaviour
 	private bool					cpmbButtonOpened;
 	private float					cpmbButtonTimer;
 	private Vector3					adScaleVec = Vector3.one;
-	private float					_t;
-	private float					_rot;
+	private float					spinTimer;
+	private float					spinAngle;
 
 	public delegate void OnFinishEvent();
 
@@ -520,12 +520,12 @@ public class CpmbManager : MonoBehaviour
 		
 		if( adInProgress && !adLoaded )
 		{
-			_t += Time.deltaTime;
-			if( _t > 0.05f ) 
+			spinTimer += Time.deltaTime;
+			if( spinTimer > 0.05f ) 
 			{ 
-				_t = 0;
-				_rot += 45;
-				roundLoad.localRotation = Quaternion.Euler( _rot, 90, 90 );
+				spinTimer = 0;
+				spinAngle += 45;
+				roundLoad.localRotation = Quaternion.Euler( spinAngle, 90, 90 );
 			}
 		}
 		
