@@ -19,7 +19,7 @@ public class CpmbManager : MonoBehaviour
 	private bool 					barHidden 			= true;				// is sliding bar hidden
 	private GameObject				topBar;									// sliding bar above banner
 	private GameObject				childBar;								// inner part of the sliding bar
-	private bool 					adVisible 			= true;				// is add becoming visible
+	private bool 					adVisible 			= true;				// is ad becoming visible
 	private float 					barValue;								// sliding bar internal value
 	private string					appID;
 
@@ -49,7 +49,7 @@ public class CpmbManager : MonoBehaviour
 	public Camera					_camera;
 
 	/// <summary>
-	/// The camera distanceS.
+	/// The camera distance.
 	/// </summary>
 	public float 					cameraDistance 		= 50f;
 
